@@ -187,10 +187,11 @@ namespace HSPI_PelbeBexExport
 
         public static void ReadHsLocations(JObject d, out string location, out string location2)
         {
-            // The lowercase key is tried first and then the PascalCase one. JSON nulls are
-            // skipped, and a missing field becomes "".
-            location = NormalizeField(DeviceString(d, "location", "Location"));
-            location2 = NormalizeField(DeviceString(d, "location2", "Location2"));
+            // hs_location comes first, as ApplyToDevices has already overwritten location on a
+            // row it converted before (getstatus rows are cached and shared); then the lowercase
+            // key and then the PascalCase one. JSON nulls are skipped, and a missing field becomes "".
+            location = NormalizeField(DeviceString(d, HsLocationField, "location", "Location"));
+            location2 = NormalizeField(DeviceString(d, HsLocation2Field, "location2", "Location2"));
         }
 
         /// <summary>Unique HS location pairs present in the device payload.</summary>
