@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static HSPI_PelbeBexExport.Tests.HubFixture;
@@ -17,7 +18,6 @@ namespace HSPI_PelbeBexExport.Tests
             Assert.Equal(HttpStatusCode.OK, code);
             foreach (var page in new[] { "index.html", "room-conversion.html", "export-options.html", "help.html" })
                 Assert.Contains("/PelbeBexExport/" + page, index);
-            Assert.True(Directory.Exists(Path.Combine(Root, "bin", "PelbeBexExport")));
             Assert.True(File.Exists(Path.Combine(Root, "html", "pelbebex", "export.html")));
             Assert.Contains("canonical-redirect", File.ReadAllText(Path.Combine(Root, "html", "PelbeBexExport", "pelbebex-export.html")));
             string log = File.ReadAllText(Path.Combine(Root, "Data", "PelbeBexExport", "startup.log"));
@@ -126,6 +126,20 @@ namespace HSPI_PelbeBexExport.Tests
             {
                 Post("{\"action\":\"setconfig\",\"apiBaseUrl\":\"" + BaseUrl + "\",\"clearApiToken\":true,\"hsLogging\":true,\"hsLogLevel\":\"Info\"}");
             }
+        }
+
+        [Fact]
+        public void FeaturePagesAreServedAndInstallAssembliesWritten()
+        {
+            var links = Regex.Matches(Get("/", out _), "href=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(4, links.Count);
+            foreach (var link in links)
+            {
+                Assert.Contains("<title>PelbeBex Export", Get(link, out var code));
+                Assert.Equal(HttpStatusCode.OK, code);
+            }
+            Assert.True(File.Exists(Path.Combine(Root, "bin", "PelbeBexExport", "PluginSdk.dll")));
+            Assert.True(File.Exists(Path.Combine(Root, "bin", "PelbeBexExport", "Newtonsoft.Json.dll")));
         }
 
         [Fact]
