@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using PelbeBex.HS4Shared;
 using Newtonsoft.Json.Linq;
 
@@ -77,9 +78,9 @@ namespace HSPI_PelbeBexExport
             {
                 // First matching rule wins, so rule order matters: "door lock" hits Locks before
                 // the Doors rule, and a name containing "door" reaches Sensors only if no earlier
-                // rule matched. Matching is plain substring, so short hints like "av", "ap" or
-                // "tv" also match inside longer words.
-                if (r.TypeHints.Any(h => typeHint.Contains(h)) || r.NameHints.Any(h => nameLower.Contains(h)))
+                // rule matched. A hint matches only where a word starts with it, so "temp" finds
+                // "temperature" but "av" is not found inside "z-wave" nor "amp" inside "lamp".
+                if (r.TypeHints.Any(h => StartsWord(typeHint, h)) || r.NameHints.Any(h => StartsWord(nameLower, h)))
                     return r.Category;
             }
 
@@ -114,6 +115,8 @@ namespace HSPI_PelbeBexExport
 
             return ExportCategory.None;
         }
+
+        private static bool StartsWord(string text, string hint) => Regex.IsMatch(text, @"\b" + Regex.Escape(hint));
 
         public static bool MatchesCategory(JObject dev, ExportOptions options)
         {

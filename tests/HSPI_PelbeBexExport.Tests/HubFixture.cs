@@ -17,9 +17,9 @@ namespace HSPI_PelbeBexExport.Tests
         public static readonly string Root = AppContext.BaseDirectory;
         public static readonly string DevicesFile = Path.Combine(Root, "test-devices.json");
         public const string Devices = @"[
- {""ref"":1,""name"":""Kitchen Light"",""location"":""Kitchen"",""location2"":""Main"",""status"":""On"",""device_type_string"":""Light"",""relationship"":2,""associated_devices"":[2]},
- {""ref"":2,""name"":""Kitchen Light Power"",""location"":""Kitchen"",""location2"":""Main"",""status"":""5 W"",""device_type_string"":""Power"",""relationship"":4,""parent_ref"":1,""associated_devices"":[1]},
- {""ref"":3,""name"":""Front Lock"",""location"":""Entry"",""location2"":"""",""status"":""Locked"",""device_type_string"":""Door Lock"",""relationship"":2},
+ {""ref"":1,""name"":""Kitchen Dimmer"",""location"":""Kitchen"",""location2"":""Main"",""status"":""On"",""device_type_string"":""Z-Wave Switch Multilevel"",""relationship"":2,""associated_devices"":[2]},
+ {""ref"":2,""name"":""Kitchen Dimmer Power"",""location"":""Kitchen"",""location2"":""Main"",""status"":""5 W"",""device_type_string"":""Power"",""relationship"":4,""parent_ref"":1,""associated_devices"":[1]},
+ {""ref"":3,""name"":""Front Door"",""location"":""Entry"",""location2"":"""",""status"":""Locked"",""device_type_string"":""Z-Wave Door Lock"",""relationship"":2},
  {""ref"":4,""name"":""Den Speaker"",""location"":""Den"",""location2"":""Upstairs"",""status"":""Paused"",""device_type_string"":""Media Player"",""relationship"":2},
  {""ref"":5,""name"":""Orphan Feature"",""location"":""Den"",""location2"":""Upstairs"",""status"":""1"",""device_type_string"":""Light"",""relationship"":4,""parent_ref"":99}
 ]";

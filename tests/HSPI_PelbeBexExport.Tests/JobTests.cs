@@ -42,13 +42,13 @@ namespace HSPI_PelbeBexExport.Tests
             var answer = Action("{\"action\":\"getdevicelist\"}");
             Assert.Equal(4, (int)answer["count"]);
             var child = answer["devices"].First(d => (int)d["ref"] == 2);
-            Assert.Equal("Kitchen Light", (string)child["parent_name"]);
+            Assert.Equal("Kitchen Dimmer", (string)child["parent_name"]);
             Assert.Equal("Main", (string)child["hsLocation2"]);
             Assert.Equal(new[] { "Den", "Entry", "Kitchen" }, answer["roomRows"].Select(r => (string)r["location"]).ToArray());
         }
 
         [Fact]
-        public void SetFilterTurnsCategoryOffInIniAndExport()
+        public void SetFilterTurnsCategoriesOffInIniAndExport()
         {
             try
             {
@@ -56,11 +56,13 @@ namespace HSPI_PelbeBexExport.Tests
                 Assert.False((bool)filter["exportMedia"]);
                 Assert.True((bool)Action("{\"action\":\"getfilter\"}")["exportLights"]);
                 Assert.Contains("export_media=False", File.ReadAllText(Path.Combine(Root, "Config", "PelbeBexExport.ini")));
-                Assert.DoesNotContain(4, Refs(Action("{\"action\":\"getdevices\"}")));
+                Assert.Equal(new[] { 1, 2, 3 }, Refs(Action("{\"action\":\"getdevices\"}")));
+                Action("{\"action\":\"setfilter\",\"exportMedia\":true,\"exportLights\":false}");
+                Assert.Equal(new[] { 3, 4 }, Refs(Action("{\"action\":\"getdevices\"}")));
             }
             finally
             {
-                Post("{\"action\":\"setfilter\",\"exportMedia\":true}");
+                Post("{\"action\":\"setfilter\",\"exportMedia\":true,\"exportLights\":true}");
             }
         }
 

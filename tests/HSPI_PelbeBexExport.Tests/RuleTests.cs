@@ -22,9 +22,13 @@ namespace HSPI_PelbeBexExport.Tests
         }
 
         [Fact]
-        public void ClassifyFallsBackToIsLightAndStatusOnlyWithoutTypeString()
+        public void ClassifyMatchesHintsAtWordStartsAndFallsBackOnlyWithoutTypeString()
         {
             Assert.Equal(ExportCategory.Locks, Exporter.Classify(Dev(1, "Front", "Door Lock", 2)));
+            Assert.Equal(ExportCategory.Sensors, Exporter.Classify(Dev(1, "Hall Motion", "Z-Wave Sensor Binary", 2)));
+            Assert.Equal(ExportCategory.Lights, Exporter.Classify(Dev(1, "Floor Lamp", "", 2)));
+            Assert.Equal(ExportCategory.Thermostats, Exporter.Classify(Dev(1, "Den", "Indoor Climate", 2)));
+            Assert.Equal(ExportCategory.Sensors, Exporter.Classify(Dev(1, "Den Temperature", "", 2)));
             Assert.Equal(ExportCategory.None, Exporter.Classify(Dev(2, "Porch light mDNS", "", 2)));
             var isLight = Dev(3, "Thing", "", 2);
             isLight["is_light"] = "false";
