@@ -115,6 +115,18 @@ namespace HSPI_PelbeBexExport.Tests
         }
 
         [Fact]
+        public void WebRoutesReplaceAFolderLeftAtTheShortUrl()
+        {
+            string slug = Path.Combine(Root, "html", "pelbebex", "export");
+            File.Delete(slug);
+            File.Delete(slug + ".html");
+            Directory.CreateDirectory(Path.Combine(slug, "old"));
+            PelbeBex.HS4Shared.PelbeBexWebRoutes.EnsurePluginWebRoutes(Root, "PelbeBexExport");
+            Assert.Contains("url=/PelbeBexExport/index.html", File.ReadAllText(slug));
+            Assert.Contains("url=/PelbeBexExport/index.html", File.ReadAllText(slug + ".html"));
+        }
+
+        [Fact]
         public void UnreachableApiBaseUrlAnswersTheError()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);

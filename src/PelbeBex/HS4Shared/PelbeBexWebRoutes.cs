@@ -143,21 +143,20 @@ namespace PelbeBex.HS4Shared
                     }
                 }
 
+                // route redirect stubs only (no SDK asset duplicates/symlinks).
+                var linkPath = Path.Combine(pelbebexDir, route.ShortSlug);
+                // A directory at the slug path (left by an earlier install) would block the
+                // extensionless redirect file, so it is deleted before the files are written.
+                if (Directory.Exists(linkPath))
+                {
+                    try { Directory.Delete(linkPath, true); } catch { /* ignore */ }
+                }
+
                 var slugEntry = Path.Combine(pelbebexDir, route.ShortSlug);
                 // Writes both the extensionless slug file and a ".html" copy, so either URL form
                 // redirects.
                 WriteRedirectHtml(slugEntry, target, route.DisplayName);
                 WriteRedirectHtml(slugEntry + ".html", target, route.DisplayName);
-
-                // route redirect stubs only (no SDK asset duplicates/symlinks).
-                var linkPath = Path.Combine(pelbebexDir, route.ShortSlug);
-                // A directory at the slug path would block the extensionless redirect file, so it
-                // is deleted; the delete runs after the write, so on the next init the file is
-                // written.
-                if (Directory.Exists(linkPath))
-                {
-                    try { Directory.Delete(linkPath, true); } catch { /* ignore */ }
-                }
                 TryEnsureSymlink(linkPath, pluginDir);
             }
             catch
