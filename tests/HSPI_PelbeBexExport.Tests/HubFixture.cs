@@ -34,10 +34,7 @@ namespace HSPI_PelbeBexExport.Tests
                 if (Directory.Exists(Path.Combine(Root, dir)))
                     Directory.Delete(Path.Combine(Root, dir), true);
             File.WriteAllText(DevicesFile, Devices);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = FreePort();
 
             var main = typeof(HSPI).Assembly.EntryPoint;
             var args = new object[] { new[] { "port=" + Port, "devices=" + DevicesFile } };
@@ -48,6 +45,16 @@ namespace HSPI_PelbeBexExport.Tests
                 catch when (i < 300) { Thread.Sleep(100); }
             }
             Post("{\"action\":\"setconfig\",\"apiBaseUrl\":\"" + BaseUrl + "\"}");
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public static string Get(string path, out HttpStatusCode code)

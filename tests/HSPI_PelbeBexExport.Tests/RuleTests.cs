@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static HSPI_PelbeBexExport.Tests.HubFixture;
@@ -129,10 +127,7 @@ namespace HSPI_PelbeBexExport.Tests
         [Fact]
         public void UnreachableApiBaseUrlAnswersTheError()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int closedPort = FreePort();
             try
             {
                 Post("{\"action\":\"setconfig\",\"apiBaseUrl\":\"http://127.0.0.1:" + closedPort + "\"}");
