@@ -301,9 +301,12 @@ namespace HSPI_PelbeBexExport
                 }
                 return dict;
             }
-            catch
+            catch (Exception ex)
             {
-                return new Dictionary<int, DeviceOverride>();
+                // An unreadable or malformed store is not taken as empty: the caller gets the
+                // error and nothing is cached, so the next call reads the file again and no
+                // SetMany overwrites the overrides in it.
+                throw new IOException("Device override store " + path + " could not be read: " + ex.Message, ex);
             }
         }
 

@@ -434,11 +434,12 @@ namespace HSPI_PelbeBexExport
 
                 return result;
             }
-            catch
+            catch (Exception ex)
             {
-                // An unreadable or malformed store loads as empty. The next SetMany then
-                // overwrites the file with the current cache only.
-                return new Dictionary<string, RoomConversionEntry>(StringComparer.Ordinal);
+                // An unreadable or malformed store is not taken as empty: the caller gets the
+                // error and nothing is cached, so the next call reads the file again and no
+                // SetMany overwrites the mappings in it.
+                throw new IOException("Room conversion store " + path + " could not be read: " + ex.Message, ex);
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -74,5 +75,32 @@ namespace HSPI_PelbeBexExport.Tests
         public static JObject Action(string json) => JObject.Parse(Post(json));
 
         public static int[] Refs(JObject answer) => answer["devices"].Select(d => (int)d["ref"]).ToArray();
+
+        /// <summary>
+        /// Leaves a store file cut short, as an interrupted save does, unloads the store as a start
+        /// finds it, then checks that a save answers the error and leaves the file as it was.
+        /// </summary>
+        public static void SaveKeepsABrokenStore(Type store, string file, string save)
+        {
+            string path = Path.Combine(Root, "Data", "PelbeBexExport", file);
+            string before = File.Exists(path) ? File.ReadAllText(path) : null;
+            const string broken = "{\"7\":{\"Exclude\":true,\"Rooms\":[{\"Location\":\"Gar";
+            var cache = store.GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static);
+            try
+            {
+                File.WriteAllText(path, broken);
+                cache.SetValue(null, null);
+                Assert.NotNull(Action(save)["error"]);
+                Assert.Equal(broken, File.ReadAllText(path));
+            }
+            finally
+            {
+                if (before == null)
+                    File.Delete(path);
+                else
+                    File.WriteAllText(path, before);
+                cache.SetValue(null, null);
+            }
+        }
     }
 }

@@ -86,6 +86,7 @@ namespace HSPI_PelbeBexExport.Tests
             {
                 Post("{\"action\":\"setoverrides\",\"overrides\":[{\"ref\":1},{\"ref\":3}]}");
             }
+            SaveKeepsABrokenStore(typeof(DeviceOverrides), "device_overrides.json", "{\"action\":\"setoverrides\",\"overrides\":[{\"ref\":3,\"exclude\":true}]}");
         }
 
         [Fact]
@@ -105,6 +106,7 @@ namespace HSPI_PelbeBexExport.Tests
             {
                 Post("{\"action\":\"setroommap\",\"rooms\":[{\"location\":\"Kitchen\",\"location2\":\"Main\"},{\"location\":\"Den\",\"location2\":\"Upstairs\"}]}");
             }
+            SaveKeepsABrokenStore(typeof(RoomConversion), "room_conversion.json", "{\"action\":\"setroommap\",\"rooms\":[{\"location\":\"Den\",\"exclude\":true}]}");
         }
 
         [Fact]
