@@ -125,32 +125,42 @@ namespace HSPI_PelbeBexExport
             Assert(Exporter.Classify(lightish) == ExportCategory.None, "value=0 alone is not Lights");
 
             // Device overrides
-            DeviceOverrides.SetMany(new[]
+            var priorOverrides = new[] { 500, 501 }.ToDictionary(r => r, DeviceOverrides.Get);
+            try
             {
-                new DeviceOverrideSetItem(500, true, ""),
-                new DeviceOverrideSetItem(501, false, "Lock"),
-            });
-            var ovList = new List<JObject>
+                DeviceOverrides.SetMany(new[]
+                {
+                    new DeviceOverrideSetItem(500, true, ""),
+                    new DeviceOverrideSetItem(501, false, "Lock"),
+                });
+                var ovList = new List<JObject>
+                {
+                    Dev(500, "Skip Me", "Light", relationship: 2),
+                    Dev(501, "Force Lock", "Light", relationship: 2),
+                    Dev(502, "Normal", "Light", relationship: 2),
+                };
+                DeviceOverrides.AnnotateDevices(ovList);
+                Assert(ovList[0]["pelbebex_exclude"]?.Value<bool>() == true, "exclude annotate sets pelbebex_exclude");
+                Assert(ovList[1]["pelbebex_device_type"]?.ToString() == "Lock", "type override annotate sets pelbebex_device_type");
+                // A device with no override must not carry the field at all, so a null check is used
+                // and not a false check.
+                Assert(ovList[2]["pelbebex_exclude"] == null, "no override clears exclude field");
+                var afterOv = DeviceOverrides.ApplyExcludeFilter(ovList);
+                Assert(!afterOv.Any(d => (int)d["ref"] == 500), "ApplyExcludeFilter drops excluded ref");
+                // A type-only override (exclude=false) must survive ApplyExcludeFilter; only ref 500
+                // is removed.
+                Assert(afterOv.Any(d => (int)d["ref"] == 501), "type-only override is not excluded");
+            }
+            finally
             {
-                Dev(500, "Skip Me", "Light", relationship: 2),
-                Dev(501, "Force Lock", "Light", relationship: 2),
-                Dev(502, "Normal", "Light", relationship: 2),
-            };
-            DeviceOverrides.AnnotateDevices(ovList);
-            Assert(ovList[0]["pelbebex_exclude"]?.Value<bool>() == true, "exclude annotate sets pelbebex_exclude");
-            Assert(ovList[1]["pelbebex_device_type"]?.ToString() == "Lock", "type override annotate sets pelbebex_device_type");
-            // A device with no override must not carry the field at all, so a null check is used
-            // and not a false check.
-            Assert(ovList[2]["pelbebex_exclude"] == null, "no override clears exclude field");
-            var afterOv = DeviceOverrides.ApplyExcludeFilter(ovList);
-            Assert(!afterOv.Any(d => (int)d["ref"] == 500), "ApplyExcludeFilter drops excluded ref");
-            // A type-only override (exclude=false) must survive ApplyExcludeFilter; only ref 500
-            // is removed.
-            Assert(afterOv.Any(d => (int)d["ref"] == 501), "type-only override is not excluded");
-            // Overrides live in static state shared with the real export, so refs 500 and 501 are
-            // cleared here; skipping this would leave a test device excluded or forced to "Lock".
-            DeviceOverrides.Clear(500);
-            DeviceOverrides.Clear(501);
+                // Overrides live in static state shared with the real export, so refs 500 and 501
+                // are cleared here, even when a check threw, and the user's own overrides of those
+                // refs are put back; skipping this would leave a device excluded or forced to "Lock".
+                DeviceOverrides.Clear(500);
+                DeviceOverrides.Clear(501);
+                DeviceOverrides.SetMany(priorOverrides.Where(kv => kv.Value != null)
+                    .Select(kv => new DeviceOverrideSetItem(kv.Key, kv.Value.Exclude, kv.Value.DeviceType)));
+            }
 
             // Room conversion (excluded rooms → filter devices)
             Assert(RoomConversion.DefaultRoomName("Kitchen", "Upstairs") == "Kitchen", "default room prefers location");
@@ -158,51 +168,60 @@ namespace HSPI_PelbeBexExport
             // With both location and location2 empty the name is "Unassigned", never an empty
             // string.
             Assert(RoomConversion.DefaultRoomName("", "") == "Unassigned", "default room Unassigned");
-            RoomConversion.SetMany(new[]
+            var testPairs = new[] { RoomConversion.MakeKey("Bathroom", "Upstairs"), RoomConversion.MakeKey("Utility", "") };
+            var priorRooms = RoomConversion.Snapshot().Where(e => testPairs.Contains(RoomConversion.MakeKey(e.Location, e.Location2))).ToList();
+            try
             {
-                new RoomConversionSetItem("Bathroom", "Upstairs", "Bath Up", false),
-                new RoomConversionSetItem("Utility", "", "", true),
-            });
-            var rcDevices = new List<JObject>
+                RoomConversion.SetMany(new[]
+                {
+                    new RoomConversionSetItem("Bathroom", "Upstairs", "Bath Up", false),
+                    new RoomConversionSetItem("Utility", "", "", true),
+                });
+                var rcDevices = new List<JObject>
+                {
+                    new JObject
+                    {
+                        ["ref"] = 1, ["name"] = "Light", ["location"] = "Bathroom",
+                        ["location2"] = "Upstairs", ["device_type_string"] = "Light", ["relationship"] = 2,
+                    },
+                    new JObject
+                    {
+                        ["ref"] = 2, ["name"] = "Pump", ["location"] = "Utility",
+                        ["location2"] = "", ["device_type_string"] = "Switch", ["relationship"] = 2,
+                    },
+                    new JObject
+                    {
+                        ["ref"] = 3, ["name"] = "Hall", ["location"] = "Hall",
+                        ["location2"] = "", ["device_type_string"] = "Light", ["relationship"] = 2,
+                    },
+                };
+                var afterRc = RoomConversion.ApplyToDevices(rcDevices);
+                Assert(afterRc.Count == 2, "excluded Utility room dropped from export");
+                Assert(!afterRc.Any(d => (int)d["ref"] == 2), "Utility device omitted");
+                var bathLight = afterRc.First(d => (int)d["ref"] == 1);
+                Assert(bathLight["location"]?.ToString() == "Bath Up", "mapped room rewrites location");
+                // After a mapping the converted name lives only in location, so location2 is emptied
+                // and hs_location keeps the original "Bathroom".
+                Assert(bathLight["location2"]?.ToString() == "", "location2 cleared after conversion");
+                Assert(bathLight["hs_location"]?.ToString() == "Bathroom", "hs_location preserved");
+                Assert(bathLight["pelbebex_room"]?.ToString() == "Bath Up", "pelbebex_room set");
+                var hall = afterRc.First(d => (int)d["ref"] == 3);
+                // "Hall" with an empty location2 has no mapping, so it keeps the default name, which
+                // prefers location.
+                Assert(hall["location"]?.ToString() == "Hall", "unmapped pair uses default location-first");
+            }
+            finally
             {
-                new JObject
+                // Resets both room entries to an empty name and not excluded, then puts back the
+                // user's own mappings of those pairs, because the earlier SetMany leaves shared
+                // static state behind; without this, "Utility" would stay excluded in the real
+                // export after the check runs, even when a check threw.
+                RoomConversion.SetMany(new[]
                 {
-                    ["ref"] = 1, ["name"] = "Light", ["location"] = "Bathroom",
-                    ["location2"] = "Upstairs", ["device_type_string"] = "Light", ["relationship"] = 2,
-                },
-                new JObject
-                {
-                    ["ref"] = 2, ["name"] = "Pump", ["location"] = "Utility",
-                    ["location2"] = "", ["device_type_string"] = "Switch", ["relationship"] = 2,
-                },
-                new JObject
-                {
-                    ["ref"] = 3, ["name"] = "Hall", ["location"] = "Hall",
-                    ["location2"] = "", ["device_type_string"] = "Light", ["relationship"] = 2,
-                },
-            };
-            var afterRc = RoomConversion.ApplyToDevices(rcDevices);
-            Assert(afterRc.Count == 2, "excluded Utility room dropped from export");
-            Assert(!afterRc.Any(d => (int)d["ref"] == 2), "Utility device omitted");
-            var bathLight = afterRc.First(d => (int)d["ref"] == 1);
-            Assert(bathLight["location"]?.ToString() == "Bath Up", "mapped room rewrites location");
-            // After a mapping the converted name lives only in location, so location2 is emptied
-            // and hs_location keeps the original "Bathroom".
-            Assert(bathLight["location2"]?.ToString() == "", "location2 cleared after conversion");
-            Assert(bathLight["hs_location"]?.ToString() == "Bathroom", "hs_location preserved");
-            Assert(bathLight["pelbebex_room"]?.ToString() == "Bath Up", "pelbebex_room set");
-            var hall = afterRc.First(d => (int)d["ref"] == 3);
-            // "Hall" with an empty location2 has no mapping, so it keeps the default name, which
-            // prefers location.
-            Assert(hall["location"]?.ToString() == "Hall", "unmapped pair uses default location-first");
-            // Resets both room entries to an empty name and not excluded, because the earlier
-            // SetMany leaves shared static state behind; without this, "Utility" would stay
-            // excluded in the real export after the check runs.
-            RoomConversion.SetMany(new[]
-            {
-                new RoomConversionSetItem("Bathroom", "Upstairs", "", false),
-                new RoomConversionSetItem("Utility", "", "", false),
-            });
+                    new RoomConversionSetItem("Bathroom", "Upstairs", "", false),
+                    new RoomConversionSetItem("Utility", "", "", false),
+                }.Concat(priorRooms.Select(e => new RoomConversionSetItem(e.Location, e.Location2, e.PelbebexRoom, e.Exclude))));
+            }
 
             return failures.Count == 0
                 ? $"PASS: ExporterSelfTest ({AssertCountLabel()} checks)"

@@ -147,9 +147,21 @@ namespace HSPI_PelbeBexExport.Tests
         }
 
         [Fact]
-        public void SelfTestPasses()
+        public void SelfTestPassesAndKeepsTheUsersOverridesAndRooms()
         {
-            Assert.StartsWith("PASS: ", ExporterSelfTest.Run());
+            try
+            {
+                Post("{\"action\":\"setoverrides\",\"overrides\":[{\"ref\":500,\"deviceType\":\"Fan\"}]}");
+                Post("{\"action\":\"setroommap\",\"rooms\":[{\"location\":\"Utility\",\"pelbebexRoom\":\"Laundry\"}]}");
+                Assert.StartsWith("PASS: ", ExporterSelfTest.Run());
+                Assert.Equal("Fan", (string)Action("{\"action\":\"getoverrides\"}")["overrides"]["500"]["deviceType"]);
+                Assert.Equal("Laundry", (string)Action("{\"action\":\"getroommap\"}")["rooms"].Single(r => (string)r["location"] == "Utility")["pelbebexRoom"]);
+            }
+            finally
+            {
+                Post("{\"action\":\"setoverrides\",\"overrides\":[{\"ref\":500}]}");
+                Post("{\"action\":\"setroommap\",\"rooms\":[{\"location\":\"Utility\"}]}");
+            }
         }
 
         [Fact]
