@@ -113,7 +113,7 @@ namespace HSPI_PelbeBexExport.Tests
         }
 
         [Fact]
-        public void WebRoutesReplaceAFolderLeftAtTheShortUrl()
+        public void WebRoutesReplaceAFolderLeftAtTheShortUrlAndTheCatalogLinksThere()
         {
             string slug = Path.Combine(Root, "html", "pelbebex", "export");
             File.Delete(slug);
@@ -122,6 +122,9 @@ namespace HSPI_PelbeBexExport.Tests
             PelbeBex.HS4Shared.PelbeBexWebRoutes.EnsurePluginWebRoutes(Root, "PelbeBexExport");
             Assert.Contains("url=/PelbeBexExport/index.html", File.ReadAllText(slug));
             Assert.Contains("url=/PelbeBexExport/index.html", File.ReadAllText(slug + ".html"));
+            var export = PelbeBex.HS4Shared.PelbeBexWebRoutes.BuildPluginCatalog(Root).Single(p => (string)p["id"] == "PelbeBexExport");
+            Assert.Contains("url=/PelbeBexExport/index.html", Get((string)export["url"], out var code));
+            Assert.Equal(System.Net.HttpStatusCode.OK, code);
         }
 
         [Fact]

@@ -106,7 +106,9 @@ namespace PelbeBex.HS4Shared
         {
             if (route == null)
                 return "/";
-            return CanonicalBase(route.ShortSlug) + route.HomePage;
+            // The slug's ".html" redirect file that EnsureCanonicalRoute writes; no page is kept
+            // inside a slug folder.
+            return CanonicalBase(route.ShortSlug).TrimEnd('/') + ".html";
         }
 
         /// <summary>
