@@ -51,10 +51,10 @@ namespace HSPI_PelbeBexExport
 
         public static void Step(string step)
         {
-            // Step numbers start at 1 and go up once per call. The label reads _seq again after
-            // the increment, so two threads calling together can both print the same number.
-            Interlocked.Increment(ref _seq);
-            Write("STEP", "#" + _seq + " " + step, null, PluginLogLevel.Debug);
+            // Step numbers start at 1 and go up once per call. The label uses the value the
+            // increment returned, so two threads calling together never print the same number.
+            int seq = Interlocked.Increment(ref _seq);
+            Write("STEP", "#" + seq + " " + step, null, PluginLogLevel.Debug);
         }
 
         public static void Exception(string context, Exception ex) =>
