@@ -221,11 +221,11 @@ namespace HSPI_PelbeBexExport
                     {
                         if (!int.TryParse(a.ToString(), out var ar) || ar <= 0)
                             continue;
-                        if (!byRef.TryGetValue(ar, out var asoc))
+                        if (!byRef.TryGetValue(ar, out var associated))
                             continue;
                         // An associated device is kept if it is a child of anything, or if it
                         // matches a selected category in its own right.
-                        if (IsChild(asoc) || MatchesCategory(asoc, options))
+                        if (IsChild(associated) || MatchesCategory(associated, options))
                             includeRefs.Add(ar);
                     }
                 }

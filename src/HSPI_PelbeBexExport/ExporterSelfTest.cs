@@ -224,14 +224,14 @@ namespace HSPI_PelbeBexExport
             }
 
             return failures.Count == 0
-                ? $"PASS: ExporterSelfTest ({AssertCountLabel()} checks)"
+                ? $"PASS: ExporterSelfTest ({CheckedAreasLabel()} checks)"
                 : "FAIL:\n- " + string.Join("\n- ", failures);
         }
 
         /// <summary>
         /// The label names the areas covered and is not a count of the checks.
         /// </summary>
-        private static string AssertCountLabel() => "classify/filter/overrides/rooms";
+        private static string CheckedAreasLabel() => "classify/filter/overrides/rooms";
 
         /// <summary>
         /// Builds a minimal device. The relationship and parent_ref keys are added only when given,

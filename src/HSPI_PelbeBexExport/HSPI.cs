@@ -332,9 +332,9 @@ namespace HSPI_PelbeBexExport
                         continue;
                     string hsLoc = o["location"]?.ToString() ?? "";
                     string hsLoc2 = o["location2"]?.ToString() ?? "";
-                    string zr = o["pelbebexRoom"]?.ToString() ?? o["pelbebex_room"]?.ToString() ?? "";
+                    string pelbebexRoom = o["pelbebexRoom"]?.ToString() ?? o["pelbebex_room"]?.ToString() ?? "";
                     bool exclude = o["exclude"] != null && o["exclude"].Value<bool>();
-                    items.Add(new RoomConversionSetItem(hsLoc, hsLoc2, zr, exclude));
+                    items.Add(new RoomConversionSetItem(hsLoc, hsLoc2, pelbebexRoom, exclude));
                 }
             }
             RoomConversion.SetMany(items);
@@ -492,7 +492,7 @@ namespace HSPI_PelbeBexExport
                 string hs4Type = d["device_type_string"]?.ToString() ?? d["Device_Type_String"]?.ToString() ?? "";
                 string status = d["status"]?.ToString() ?? "";
                 bool pelbebexExclude = d["pelbebex_exclude"] != null && d["pelbebex_exclude"].Value<bool>();
-                string ctlz = d["pelbebex_device_type"]?.ToString() ?? "";
+                string pelbebexDeviceType = d["pelbebex_device_type"]?.ToString() ?? "";
                 list.Add(new {
                     @ref = dr,
                     name = name,
@@ -507,7 +507,7 @@ namespace HSPI_PelbeBexExport
                     parent_name = parentName,
                     status = status,
                     pelbebex_exclude = pelbebexExclude,
-                    pelbebex_device_type = ctlz
+                    pelbebex_device_type = pelbebexDeviceType
                 });
             }
             int withMap = System.Linq.Enumerable.Count(roomRows, r =>
@@ -516,7 +516,7 @@ namespace HSPI_PelbeBexExport
                 object ex;
                 return r.TryGetValue("hasMapping", out hm) && hm is bool && (bool)hm
                     && r.TryGetValue("exclude", out ex) && ex is bool && !(bool)ex
-                    && r.TryGetValue("pelbebexRoom", out var zr) && !string.IsNullOrEmpty(zr != null ? zr.ToString() : null);
+                    && r.TryGetValue("pelbebexRoom", out var room) && !string.IsNullOrEmpty(room != null ? room.ToString() : null);
             });
             int manuallyExcluded = System.Linq.Enumerable.Count(roomRows, r =>
             {
