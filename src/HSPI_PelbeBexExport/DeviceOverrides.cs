@@ -275,7 +275,7 @@ namespace HSPI_PelbeBexExport
         {
             if (tok == null || tok.Type == JTokenType.Null)
                 return null;
-            return int.TryParse(tok.ToString(), out var v) ? v : (int?)null;
+            return int.TryParse(tok.ToString(), out var v) ? v : null;
         }
 
         private static Dictionary<int, DeviceOverride> LoadFromDisk(string path)

@@ -37,8 +37,7 @@ namespace HSPI_PelbeBexExport
         {
             // Mirroring is switched on only when there is also a writer to call, so asking to
             // enable with a null writer leaves it off.
-            bool go = enabled && write != null;
-            _hsEnabled = go;
+            _hsEnabled = enabled && write != null;
             _hsMinLevel = (int)minLevel;
             _hsWrite = write;
         }

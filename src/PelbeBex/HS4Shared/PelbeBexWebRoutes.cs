@@ -154,11 +154,10 @@ namespace PelbeBex.HS4Shared
                     try { Directory.Delete(linkPath, true); } catch { /* ignore */ }
                 }
 
-                var slugEntry = Path.Combine(pelbebexDir, route.ShortSlug);
                 // Writes both the extensionless slug file and a ".html" copy, so either URL form
                 // redirects.
-                WriteRedirectHtml(slugEntry, target, route.DisplayName);
-                WriteRedirectHtml(slugEntry + ".html", target, route.DisplayName);
+                WriteRedirectHtml(linkPath, target, route.DisplayName);
+                WriteRedirectHtml(linkPath + ".html", target, route.DisplayName);
                 TryEnsureSymlink(linkPath, pluginDir);
             }
             catch
