@@ -55,10 +55,10 @@ namespace HSPI_PelbeBexExport
                 {
                     PluginInstallAssets.EnsureInstalled();
                     PluginLog.Step("RegisterFeaturePage id=" + Id + " file=index.html label=Device overrides");
-                    HomeSeerSystem.RegisterFeaturePage(Id, "index.html", "Device overrides");
-                    HomeSeerSystem.RegisterFeaturePage(Id, "room-conversion.html", "Room conversion");
-                    HomeSeerSystem.RegisterFeaturePage(Id, "export-options.html", "Export options");
-                    HomeSeerSystem.RegisterFeaturePage(Id, "help.html", "Help");
+                    HomeSeerSystem.RegisterFeaturePage(Id, "index.html", Constants.Settings.FeaturePageLabel);
+                    HomeSeerSystem.RegisterFeaturePage(Id, Constants.Settings.RoomConversionFeaturePageFile, Constants.Settings.RoomConversionFeaturePageLabel);
+                    HomeSeerSystem.RegisterFeaturePage(Id, Constants.Settings.ExportOptionsFeaturePageFile, Constants.Settings.ExportOptionsFeaturePageLabel);
+                    HomeSeerSystem.RegisterFeaturePage(Id, Constants.Settings.HelpFeaturePageFile, Constants.Settings.HelpFeaturePageLabel);
                     PluginLog.Step("RegisterFeaturePage done (device overrides + room conversion + export options + help)");
                 }
                 catch (Exception pageEx)
@@ -123,12 +123,12 @@ namespace HSPI_PelbeBexExport
 
         private bool ResolveHsLoggingEnabled()
         {
-            return ParseIniBool(ReadIniConfig("hs_logging", "True"), true);
+            return ParseIniBool(ReadIniConfig(Constants.Settings.HsLoggingId, "True"), Constants.Settings.HsLoggingDefault);
         }
 
         private ELogType ResolveHsLogLevel()
         {
-            if (Enum.TryParse(ReadIniConfig("hs_log_level", "Info"), true, out ELogType level))
+            if (Enum.TryParse(ReadIniConfig(Constants.Settings.HsLogLevelId, Constants.Settings.HsLogLevelDefault), true, out ELogType level))
                 return level;
             return ELogType.Info;
         }
@@ -143,7 +143,7 @@ namespace HSPI_PelbeBexExport
         public override string PostBackProc(string page, string data, string user, int userRights)
         {
             PluginLog.Info("PostBackProc page=" + page + " dataLen=" + (data == null ? 0 : data.Length));
-            if (page != "index.html" && page != "pelbebex-export.html" && page != "export-options.html" && page != "room-conversion.html")
+            if (page != "index.html" && page != "pelbebex-export.html" && page != Constants.Settings.ExportOptionsFeaturePageFile && page != Constants.Settings.RoomConversionFeaturePageFile)
                 return "error";
 
             var route = System.Diagnostics.Stopwatch.StartNew();
@@ -196,16 +196,16 @@ namespace HSPI_PelbeBexExport
         {
             return new ExportOptions
             {
-                Lights = ReadExportFlag("export_lights", true),
-                Switches = ReadExportFlag("export_switches", true),
-                Blinds = ReadExportFlag("export_blinds", true),
-                Sensors = ReadExportFlag("export_sensors", true),
-                Locks = ReadExportFlag("export_locks", true),
-                Doors = ReadExportFlag("export_doors", true),
-                Thermostats = ReadExportFlag("export_thermostats", true),
-                Fans = ReadExportFlag("export_fans", true),
-                Media = ReadExportFlag("export_media", true),
-                Network = ReadExportFlag("export_network", true)
+                Lights = ReadExportFlag(Constants.Settings.ExportLightsId, true),
+                Switches = ReadExportFlag(Constants.Settings.ExportSwitchesId, true),
+                Blinds = ReadExportFlag(Constants.Settings.ExportBlindsId, true),
+                Sensors = ReadExportFlag(Constants.Settings.ExportSensorsId, true),
+                Locks = ReadExportFlag(Constants.Settings.ExportLocksId, true),
+                Doors = ReadExportFlag(Constants.Settings.ExportDoorsId, true),
+                Thermostats = ReadExportFlag(Constants.Settings.ExportThermostatsId, true),
+                Fans = ReadExportFlag(Constants.Settings.ExportFansId, true),
+                Media = ReadExportFlag(Constants.Settings.ExportMediaId, true),
+                Network = ReadExportFlag(Constants.Settings.ExportNetworkId, true)
             };
         }
 
@@ -263,16 +263,16 @@ namespace HSPI_PelbeBexExport
                 SaveIniConfig(viewId, val ? "True" : "False");
             }
 
-            Apply("exportLights", "export_lights");
-            Apply("exportSwitches", "export_switches");
-            Apply("exportBlinds", "export_blinds");
-            Apply("exportSensors", "export_sensors");
-            Apply("exportLocks", "export_locks");
-            Apply("exportDoors", "export_doors");
-            Apply("exportThermostats", "export_thermostats");
-            Apply("exportFans", "export_fans");
-            Apply("exportMedia", "export_media");
-            Apply("exportNetwork", "export_network");
+            Apply("exportLights", Constants.Settings.ExportLightsId);
+            Apply("exportSwitches", Constants.Settings.ExportSwitchesId);
+            Apply("exportBlinds", Constants.Settings.ExportBlindsId);
+            Apply("exportSensors", Constants.Settings.ExportSensorsId);
+            Apply("exportLocks", Constants.Settings.ExportLocksId);
+            Apply("exportDoors", Constants.Settings.ExportDoorsId);
+            Apply("exportThermostats", Constants.Settings.ExportThermostatsId);
+            Apply("exportFans", Constants.Settings.ExportFansId);
+            Apply("exportMedia", Constants.Settings.ExportMediaId);
+            Apply("exportNetwork", Constants.Settings.ExportNetworkId);
             return GetFilterConfigJson();
         }
 
@@ -350,34 +350,34 @@ namespace HSPI_PelbeBexExport
         {
             string baseUrl = request["apiBaseUrl"]?.ToString()?.Trim();
             if (string.IsNullOrEmpty(baseUrl))
-                baseUrl = "http://127.0.0.1:80";
-            SaveIniConfig("api_base_url", baseUrl);
+                baseUrl = Constants.Settings.ApiBaseUrlDefault;
+            SaveIniConfig(Constants.Settings.ApiBaseUrlId, baseUrl);
             // Flush the getstatus cache so a just-entered base URL / token takes effect immediately
             // instead of being served a stale cached result from the prior settings.
             Exporter.InvalidateGetStatusCache();
 
             if (request["clearApiToken"] != null && request["clearApiToken"].Type != JTokenType.Null && (request["clearApiToken"].Type == JTokenType.Boolean ? request["clearApiToken"].Value<bool>() : ParseIniBool(request["clearApiToken"].ToString(), false)))
             {
-                SaveIniConfig("api_token", "");
+                SaveIniConfig(Constants.Settings.ApiTokenId, "");
             }
             else if (request["apiToken"] != null && request["apiToken"].Type != JTokenType.Null)
             {
                 string token = request["apiToken"].ToString() ?? "";
                 // Do not clear token when UI sends empty during save (stale fetch); use clearApiToken explicitly.
                 if (!string.IsNullOrEmpty(token))
-                    SaveIniConfig("api_token", token);
+                    SaveIniConfig(Constants.Settings.ApiTokenId, token);
             }
             if (request["hsLogging"] != null && request["hsLogging"].Type != JTokenType.Null)
             {
                 bool hsOn = request["hsLogging"].Type == JTokenType.Boolean
                     ? request["hsLogging"].Value<bool>()
                     : ParseIniBool(request["hsLogging"].ToString(), true);
-                SaveIniConfig("hs_logging", hsOn ? "True" : "False");
+                SaveIniConfig(Constants.Settings.HsLoggingId, hsOn ? "True" : "False");
             }
 
             string reqLevel = request["hsLogLevel"]?.ToString()?.Trim();
             if (!string.IsNullOrEmpty(reqLevel) && Enum.TryParse(reqLevel, true, out ELogType parsedLevel))
-                SaveIniConfig("hs_log_level", parsedLevel.ToString());
+                SaveIniConfig(Constants.Settings.HsLogLevelId, parsedLevel.ToString());
 
             ApplyLoggingSettings();
 
@@ -528,15 +528,15 @@ namespace HSPI_PelbeBexExport
 
         private string ResolveApiBaseUrl()
         {
-            string baseUrl = ReadIniConfig("api_base_url", "http://127.0.0.1:80");
+            string baseUrl = ReadIniConfig(Constants.Settings.ApiBaseUrlId, Constants.Settings.ApiBaseUrlDefault);
             if (!string.IsNullOrWhiteSpace(baseUrl))
                 return baseUrl.Trim();
-            return "http://127.0.0.1:80";
+            return Constants.Settings.ApiBaseUrlDefault;
         }
 
         private string ResolveApiToken()
         {
-            return ReadIniConfig("api_token", "") ?? "";
+            return ReadIniConfig(Constants.Settings.ApiTokenId, "") ?? "";
         }
 
         private string ReadIniConfig(string key, string defaultValue)
@@ -544,7 +544,7 @@ namespace HSPI_PelbeBexExport
             try
             {
                 if (HomeSeerSystem == null) return defaultValue;
-                return HomeSeerSystem.GetINISetting("Config", key, defaultValue ?? "", SettingsFileName);
+                return HomeSeerSystem.GetINISetting(Constants.Settings.IniConfigSection, key, defaultValue ?? "", SettingsFileName);
             }
             catch { return defaultValue; }
         }
@@ -554,7 +554,7 @@ namespace HSPI_PelbeBexExport
             try
             {
                 if (HomeSeerSystem == null) return;
-                HomeSeerSystem.SaveINISetting("Config", key, value ?? "", SettingsFileName);
+                HomeSeerSystem.SaveINISetting(Constants.Settings.IniConfigSection, key, value ?? "", SettingsFileName);
             }
             catch { }
         }
