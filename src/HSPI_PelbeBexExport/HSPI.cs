@@ -486,13 +486,13 @@ namespace HSPI_PelbeBexExport
                 if (parentRef != null && byRef.TryGetValue(parentRef.Value, out parentDev))
                     parentName = parentDev["name"]?.ToString() ?? parentDev["Name"]?.ToString();
                 string name = d["name"]?.ToString() ?? d["Name"]?.ToString() ?? "";
-                string hsLoc = d["hs_location"]?.ToString() ?? d["location"]?.ToString() ?? d["Location"]?.ToString() ?? "";
-                string hsLoc2 = d["hs_location2"]?.ToString() ?? d["location2"]?.ToString() ?? d["Location2"]?.ToString() ?? "";
-                string pelbebexRoom = d["pelbebex_room"]?.ToString() ?? "";
+                string hsLoc = d[RoomConversion.HsLocationField]?.ToString() ?? d["location"]?.ToString() ?? d["Location"]?.ToString() ?? "";
+                string hsLoc2 = d[RoomConversion.HsLocation2Field]?.ToString() ?? d["location2"]?.ToString() ?? d["Location2"]?.ToString() ?? "";
+                string pelbebexRoom = d[RoomConversion.RoomField]?.ToString() ?? "";
                 string hs4Type = d["device_type_string"]?.ToString() ?? d["Device_Type_String"]?.ToString() ?? "";
                 string status = d["status"]?.ToString() ?? "";
-                bool pelbebexExclude = d["pelbebex_exclude"] != null && d["pelbebex_exclude"].Value<bool>();
-                string pelbebexDeviceType = d["pelbebex_device_type"]?.ToString() ?? "";
+                bool pelbebexExclude = d[DeviceOverrides.ExcludeField] != null && d[DeviceOverrides.ExcludeField].Value<bool>();
+                string pelbebexDeviceType = d[DeviceOverrides.DeviceTypeField]?.ToString() ?? "";
                 list.Add(new {
                     @ref = dr,
                     name = name,
