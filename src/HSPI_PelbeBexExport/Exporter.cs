@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -116,7 +117,14 @@ namespace HSPI_PelbeBexExport
             return ExportCategory.None;
         }
 
-        private static bool StartsWord(string text, string hint) => Regex.IsMatch(text, @"\b" + Regex.Escape(hint));
+        /// <summary>
+        /// One pattern per hint, built once: Regex's static cache holds far fewer patterns than the
+        /// rules have hints, so it would parse each hint again for every device.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, Regex> WordStartPatterns = new ConcurrentDictionary<string, Regex>();
+
+        private static bool StartsWord(string text, string hint) =>
+            WordStartPatterns.GetOrAdd(hint, h => new Regex(@"\b" + Regex.Escape(h))).IsMatch(text);
 
         public static bool MatchesCategory(JObject dev, ExportOptions options)
         {
